@@ -279,7 +279,6 @@ namespace ATPE83SS
 			this.tbx_uid.Size = new global::System.Drawing.Size(189, 24);
 			this.tbx_uid.TabIndex = 17;
 			this.serialPort1.ReadTimeout = 1000;
-			this.serialPort1.ReceivedBytesThreshold = 272;
 			this.serialPort1.WriteTimeout = 1000;
 			this.AutoScaleDimensions = new global::System.Drawing.SizeF(9f, 18f);
 			this.AutoScaleMode = global::System.Windows.Forms.AutoScaleMode.Font;

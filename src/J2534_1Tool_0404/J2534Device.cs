@@ -292,6 +292,7 @@ namespace J2534_1Tool_0404
         public void PassThruIoctl(uint deviceId, IoctlId ioctlId, out uint val)
         {
             IntPtr outPtr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(uint)));
+            Japi.PassThruIoctl(deviceId, ioctlId, IntPtr.Zero, outPtr);
             val = (uint)Marshal.ReadInt32(outPtr);
             Marshal.FreeHGlobal(outPtr);
         }

@@ -164,7 +164,8 @@ namespace J2534_1Tool_0404
             }
 
 			ProtocolId canProt = getCANProtFromISO(prot);
-			getPins(isoUID);
+			string pins = getPins(isoUID);
+			canUID = getUID(canProt, pins == "" ? 0 : Convert.ToUInt32(pins, 16));
 
 			Console.WriteLine("getCANUIDFromISO: =========================");
 			return canUID;
@@ -181,7 +182,8 @@ namespace J2534_1Tool_0404
 			}
 
 			ProtocolId isoProt = getISOProtFromCAN(prot);
-			getPins(canUID);
+			string pins = getPins(canUID);
+			isoUID = getUID(isoProt, pins == "" ? 0 : Convert.ToUInt32(pins, 16));
 
 			Console.WriteLine("getISOUIDFromCAN: =========================");
 			return isoUID;
