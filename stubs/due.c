@@ -41,7 +41,7 @@ int main(int argc, char **argv)
         return 1;
     }
     uint8_t in[FRAME], out[FRAME], sum = 0;
-    int app_running = 0;
+    int app_running = 0, pages = 0;
     for (;;) {
         size_t got = 0;
         while (got < FRAME) {
@@ -63,14 +63,15 @@ int main(int argc, char **argv)
             break;
         case 'L':
             if (in[3] == 0 && in[4] == 0 && in[5] == 0 && in[6] == 0)
-                sum = 0;
+                sum = 0, pages = 0;
+            pages++;
             for (int i = 12; i < 268; i++)
                 sum += in[i];
             out[0] = 'R';
             out[16] = sum;
             break;
         case 'G':
-            app_running = in[16] == sum;
+            app_running = pages > 0 && in[16] == sum;
             out[0] = app_running ? 'G' : 'E';
             break;
         default:

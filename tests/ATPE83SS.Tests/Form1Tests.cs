@@ -125,6 +125,7 @@ namespace ATPE83SS.Tests
                 form.conectar();
                 Assert.Equal("ID= 1A2B3C4D", Text(form, "tbx_uid"));
                 Assert.True(form.app_status);
+                Assert.Equal(0x1A2B3C4Du, form.get_uid_due());
             }
         }
     }
