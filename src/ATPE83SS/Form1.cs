@@ -356,7 +356,7 @@ namespace ATPE83SS
 					}
 					if (passThruMsg.data[4] == 0x7F)
 					{
-						this.lb_text("ECU recusou: NRC " + passThruMsg.data[passThruMsg.dataSize - 1].ToString("X2"), 1);
+						this.lb_text("ECU recusou: NRC " + passThruMsg.data[6].ToString("X2"), 1);
 						return null;
 					}
 					byte[] array3 = new byte[passThruMsg.dataSize - 4U];
