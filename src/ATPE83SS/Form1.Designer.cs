@@ -578,19 +578,23 @@ namespace ATPE83SS
 			ftpWebRequest.Proxy = null;
 			try
 			{
-				global::System.Net.FtpWebResponse ftpWebResponse = (global::System.Net.FtpWebResponse)ftpWebRequest.GetResponse();
-				global::System.IO.Stream responseStream = ftpWebResponse.GetResponseStream();
-				byte[] buffer = new byte[2048];
-				FileStream fileStream = new FileStream(path, FileMode.Create);
-				int num = responseStream.Read(buffer, 0, buffer.Length);
-				while (num > 0)
+				using (global::System.Net.FtpWebResponse ftpWebResponse = (global::System.Net.FtpWebResponse)ftpWebRequest.GetResponse())
 				{
-					fileStream.Write(buffer, 0, num);
-					num = responseStream.Read(buffer, 0, buffer.Length);
+					using (global::System.IO.Stream responseStream = ftpWebResponse.GetResponseStream())
+					{
+						byte[] buffer = new byte[2048];
+						using (FileStream fileStream = new FileStream(path, FileMode.Create))
+						{
+							int num = responseStream.Read(buffer, 0, buffer.Length);
+							while (num > 0)
+							{
+								fileStream.Write(buffer, 0, num);
+								num = responseStream.Read(buffer, 0, buffer.Length);
+							}
+							result = ftpWebResponse.StatusDescription;
+						}
+					}
 				}
-				result = ftpWebResponse.StatusDescription;
-				fileStream.Close();
-				responseStream.Close();
 			}
 			catch (Exception ex)
 			{
@@ -601,12 +605,12 @@ namespace ATPE83SS
 
 		private void mydownloadFile(string userName, string password, string ftpSourceFilePath, string localDestinationFilePath)
 		{
-			global::System.Net.FtpWebRequest ftpWebRequest = (global::System.Net.FtpWebRequest)global::System.Net.WebRequest.Create("ftp://ftp.example.com/remote/path/file.zip");
-			ftpWebRequest.Credentials = new global::System.Net.NetworkCredential("username", "password");
+			global::System.Net.FtpWebRequest ftpWebRequest = (global::System.Net.FtpWebRequest)global::System.Net.WebRequest.Create(ftpSourceFilePath);
+			ftpWebRequest.Credentials = new global::System.Net.NetworkCredential(userName, password);
 			ftpWebRequest.Method = "RETR";
 			using (global::System.IO.Stream responseStream = ftpWebRequest.GetResponse().GetResponseStream())
 			{
-				using (global::System.IO.Stream stream = File.Create("C:\\local\\path\\file.zip"))
+				using (global::System.IO.Stream stream = File.Create(localDestinationFilePath))
 				{
 					byte[] buffer = new byte[10240];
 					int count;
@@ -628,10 +632,12 @@ namespace ATPE83SS
 			httpWebRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 10.0; Windows NT 6.1; Trident/6.0)";
 			httpWebRequest.ContentType = "application/x-www-form-urlencoded";
 			httpWebRequest.CachePolicy = new global::System.Net.Cache.RequestCachePolicy(global::System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
-			global::System.Net.HttpWebResponse httpWebResponse = (global::System.Net.HttpWebResponse)httpWebRequest.GetResponse();
-			if (httpWebResponse.StatusCode == global::System.Net.HttpStatusCode.OK)
+			using (global::System.Net.HttpWebResponse httpWebResponse = (global::System.Net.HttpWebResponse)httpWebRequest.GetResponse())
 			{
-				result = DateTime.ParseExact(httpWebResponse.Headers["date"], "ddd, dd MMM yyyy HH:mm:ss 'GMT'", global::System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat, global::System.Globalization.DateTimeStyles.AssumeUniversal);
+				if (httpWebResponse.StatusCode == global::System.Net.HttpStatusCode.OK)
+				{
+					result = DateTime.ParseExact(httpWebResponse.Headers["date"], "ddd, dd MMM yyyy HH:mm:ss 'GMT'", global::System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat, global::System.Globalization.DateTimeStyles.AssumeUniversal);
+				}
 			}
 			return result;
 		}
@@ -639,8 +645,10 @@ namespace ATPE83SS
 		public static DateTime GetNistTime()
 		{
 			global::System.Net.HttpWebRequest httpWebRequest = (global::System.Net.HttpWebRequest)global::System.Net.WebRequest.Create("http://www.microsoft.com");
-			global::System.Net.HttpWebResponse httpWebResponse = (global::System.Net.HttpWebResponse)httpWebRequest.GetResponse();
-			return DateTime.ParseExact(httpWebResponse.Headers["date"], "ddd, dd MMM yyyy HH:mm:ss 'GMT'", global::System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat, global::System.Globalization.DateTimeStyles.AssumeUniversal);
+			using (global::System.Net.HttpWebResponse httpWebResponse = (global::System.Net.HttpWebResponse)httpWebRequest.GetResponse())
+			{
+				return DateTime.ParseExact(httpWebResponse.Headers["date"], "ddd, dd MMM yyyy HH:mm:ss 'GMT'", global::System.Globalization.CultureInfo.InvariantCulture.DateTimeFormat, global::System.Globalization.DateTimeStyles.AssumeUniversal);
+			}
 		}
 
 		public static bool HasConnection()
