@@ -307,8 +307,8 @@ namespace ATPE83SS
 
 		public uint get_uid_due()
 		{
-			uint num = 0U;
-			uint num2 = 0U;
+			uint uid = 0U;
+			uint espera = 0U;
 			this.lb_text(" Start", 2);
 			this.lb_text("", 3);
 			Thread.Sleep(500);
@@ -316,13 +316,12 @@ namespace ATPE83SS
 			this.ret_simple = false;
 			this.escape = false;
 			this.usb_write(this.rdBuffer_out, 0);
-			num2 = 0U;
 			while (!this.ret_simple && !this.escape)
 			{
 				Thread.Sleep(1);
-				if ((num2 += 1U) > 2000U)
+				if ((espera += 1U) > 2000U)
 				{
-					this.lb_text("send: get ID " + num2.ToString("d4") + " ESC = Cansel, + ou Pulse USB", 1);
+					this.lb_text("send: get ID " + espera.ToString("d4") + " ESC = Cansel, + ou Pulse USB", 1);
 					Thread.Sleep(1000);
 				}
 			}
@@ -337,27 +336,26 @@ namespace ATPE83SS
 			{
 				this.app_status = true;
 			}
-			uint num3 = 28U;
+			uint pos = 28U;
 			this._id = 0U;
-			this._id |= this.rdBuffer_int[num3++];
+			this._id |= this.rdBuffer_int[pos++];
 			this._id <<= 8;
-			this._id |= this.rdBuffer_int[num3++];
+			this._id |= this.rdBuffer_int[pos++];
 			this._id <<= 8;
-			this._id |= this.rdBuffer_int[num3++];
+			this._id |= this.rdBuffer_int[pos++];
 			this._id <<= 8;
-			this._id |= this.rdBuffer_int[num3++];
+			this._id |= this.rdBuffer_int[pos++];
 			this.lb_text("ID= " + this._id.ToString("X8"), 91);
-			num3 = 35U;
-			num = 0U;
-			num |= this.rdBuffer_int[num3++];
-			num <<= 8;
-			num |= this.rdBuffer_int[num3++];
-			num <<= 8;
-			num |= this.rdBuffer_int[num3++];
-			num <<= 8;
-			num |= this.rdBuffer_int[num3++];
-			this.lb_text("ID= " + num.ToString("X8"), 92);
-			return num;
+			pos = 35U;
+			uid |= this.rdBuffer_int[pos++];
+			uid <<= 8;
+			uid |= this.rdBuffer_int[pos++];
+			uid <<= 8;
+			uid |= this.rdBuffer_int[pos++];
+			uid <<= 8;
+			uid |= this.rdBuffer_int[pos++];
+			this.lb_text("ID= " + uid.ToString("X8"), 92);
+			return uid;
 		}
 
 		public bool ThreadTask_NETID()
@@ -585,11 +583,11 @@ namespace ATPE83SS
 						byte[] buffer = new byte[2048];
 						using (FileStream fileStream = new FileStream(path, FileMode.Create))
 						{
-							int num = responseStream.Read(buffer, 0, buffer.Length);
-							while (num > 0)
+							int count = responseStream.Read(buffer, 0, buffer.Length);
+							while (count > 0)
 							{
-								fileStream.Write(buffer, 0, num);
-								num = responseStream.Read(buffer, 0, buffer.Length);
+								fileStream.Write(buffer, 0, count);
+								count = responseStream.Read(buffer, 0, buffer.Length);
 							}
 							result = ftpWebResponse.StatusDescription;
 						}
@@ -666,19 +664,19 @@ namespace ATPE83SS
 
 		public bool loader_app()
 		{
-			int num = 0;
-			int num2 = 0;
-			int num3 = 0;
-			int num5 = 0;
-			byte b = 0;
-			int num6 = 0;
+			int pos = 0;
+			int paginas = 0;
+			int indice = 0;
+			int tamanho = 0;
+			byte verificacao = 0;
+			int espera = 0;
 			this.mpc_prog_dir = "C:\\\\Users\\\\evvorio\\\\Documents\\\\PlatformIO\\\\Projects\\\\ATPE8384V2\\\\.pio\\\\build\\\\due\\\\firmware1.bin";
 			if (File.Exists(this.mpc_prog_dir))
 			{
 				this.lb_text(" Modo dev: Load", 3);
 				global::System.IO.FileStream fileStream = new FileStream(this.mpc_prog_dir, FileMode.Open, FileAccess.Read);
-				num5 = (int)fileStream.Length;
-				num = fileStream.Read(this.mpc_buffer, 0, num5);
+				tamanho = (int)fileStream.Length;
+				fileStream.Read(this.mpc_buffer, 0, tamanho);
 				fileStream.Close();
 			}
 			else
@@ -691,42 +689,40 @@ namespace ATPE83SS
 						this.lb_text("file error", 3);
 						return false;
 					}
-					byte[] array = new byte[stream.Length];
-					num5 = array.Length;
-					stream.Read(this.mpc_buffer, 0, array.Length);
+					tamanho = (int)stream.Length;
+					stream.Read(this.mpc_buffer, 0, tamanho);
 				}
 			}
-			this.length_rom = num5;
+			this.length_rom = tamanho;
 			this.rdBuffer_out[0] = Convert.ToByte('L');
 			this.pb_lpage = 0U;
-			num = 0;
-			while (num < this.length_rom)
+			while (pos < this.length_rom)
 			{
-				num3 = 12;
+				indice = 12;
 				for (int i = 0; i < 256; i++)
 				{
-					this.rdBuffer_out[num3++] = this.mpc_buffer[num++];
+					this.rdBuffer_out[indice++] = this.mpc_buffer[pos++];
 				}
-				num3 = 0;
-				this.rdBuffer_out[num3++] = Convert.ToByte('L');
-				this.rdBuffer_out[num3++] = 1;
-				this.rdBuffer_out[num3++] = 0;
-				this.rdBuffer_out[num3++] = (byte)(this.pb_lpage >> 24);
-				this.rdBuffer_out[num3++] = (byte)(this.pb_lpage >> 16);
-				this.rdBuffer_out[num3++] = (byte)(this.pb_lpage >> 8);
-				this.rdBuffer_out[num3++] = (byte)this.pb_lpage;
+				indice = 0;
+				this.rdBuffer_out[indice++] = Convert.ToByte('L');
+				this.rdBuffer_out[indice++] = 1;
+				this.rdBuffer_out[indice++] = 0;
+				this.rdBuffer_out[indice++] = (byte)(this.pb_lpage >> 24);
+				this.rdBuffer_out[indice++] = (byte)(this.pb_lpage >> 16);
+				this.rdBuffer_out[indice++] = (byte)(this.pb_lpage >> 8);
+				this.rdBuffer_out[indice++] = (byte)this.pb_lpage;
 				this.pb_lpage += 256U;
-				this.lb_text("Load: " + num.ToString("X4") + " <- Integridade", 1);
+				this.lb_text("Load: " + pos.ToString("X4") + " <- Integridade", 1);
 				this.received_serial = false;
 				this.usb_write(this.rdBuffer_out, 0);
-				num6 = 0;
+				espera = 0;
 				while (!this.received_serial)
 				{
 					Thread.Sleep(1);
-					if ((num6 += 1) > 1000)
+					if ((espera += 1) > 1000)
 					{
-						this.lb_text("send Wait " + num6.ToString("d4"), 120);
-						if (num6 > 2000)
+						this.lb_text("send Wait " + espera.ToString("d4"), 120);
+						if (espera > 2000)
 						{
 							this.lb_text(" Verificar boot", 120);
 							return false;
@@ -735,27 +731,27 @@ namespace ATPE83SS
 				}
 				if (this.rdBuffer_int[0] == 82)
 				{
-					num2++;
-					if (num2 == 16)
+					paginas++;
+					if (paginas == 16)
 					{
-						b = this.rdBuffer_int[16];
+						verificacao = this.rdBuffer_int[16];
 					}
 				}
 				Thread.Sleep(100);
 			}
 			Thread.Sleep(100);
 			this.rdBuffer_out[0] = Convert.ToByte('G');
-			this.rdBuffer_out[16] = b;
+			this.rdBuffer_out[16] = verificacao;
 			this.received_serial = false;
 			this.usb_write(this.rdBuffer_out, 0);
-			num6 = 0;
+			espera = 0;
 			while (!this.received_serial)
 			{
 				Thread.Sleep(1);
-				if ((num6 += 1) > 1000)
+				if ((espera += 1) > 1000)
 				{
-					this.lb_text("send Wait " + num6.ToString("d4"), 120);
-					if (num6 > 2000)
+					this.lb_text("send Wait " + espera.ToString("d4"), 120);
+					if (espera > 2000)
 					{
 						this.lb_text(" Verificar boot", 120);
 						return false;
