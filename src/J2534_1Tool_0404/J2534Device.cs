@@ -63,7 +63,7 @@ namespace J2534_1Tool_0404
 
 
         /// <summary>
-        /// Returns the value the device reports for device-info parameter 1, or -1 when it marks
+        /// Returns the value the device reports for SERIAL_NUMBER, or -1 when it marks
         /// that parameter unsupported. A reported value above 2147483647 wraps to a negative int,
         /// and 0xFFFFFFFF also comes back as -1.
         /// </summary>
@@ -77,7 +77,7 @@ namespace J2534_1Tool_0404
             // -First, create SPARAM to provide parameter to get serial value.
             //  Note that assigning to 0 is not a requirement as most compilers will
             //   init memory to 0 unless specified otherwise
-            gdiInPort.Parameter = 1;
+            gdiInPort.Parameter = (uint)SParamParameters.SERIAL_NUMBER;
             gdiInPort.Value = 0;
             gdiInPort.Supported = 0;
             // -Second, create pointer and allocate memory, then convert to SPARAM pointer.
@@ -126,7 +126,7 @@ namespace J2534_1Tool_0404
             // SoapHexBinary.Parse throws on a string that is not hex. For example, "07E0" gives
             // the data bytes {0x07, 0xE0} and a dataSize of 2.
             SoapHexBinary shb = SoapHexBinary.Parse(msgString);
-            uint msgLen = (uint)(uint)shb.Value.Length;
+            uint msgLen = (uint)shb.Value.Length;
             PassThruMsg ptmsg = new J2534_1Tool_0404.PassThruMsg(msgLen);
             ptmsg.protocolId = protocol;
             ptmsg.txFlags = flags;
@@ -237,12 +237,12 @@ namespace J2534_1Tool_0404
             channels[index] = null;
             // This stays true only while every slot is empty. isConnected is therefore cleared
             // only when the last of the four channels goes.
-            bool anyOpen = true;
-            for(int i=0;i<4;i++)
+            bool allEmpty = true;
+            for(int i=0;i<channels.Length;i++)
             {
-                if (channels[i] != null) anyOpen = false;
+                if (channels[i] != null) allEmpty = false;
             }
-            if (anyOpen)
+            if (allEmpty)
             {
                 isConnected = false;
             }
@@ -300,8 +300,6 @@ namespace J2534_1Tool_0404
         // set buffers
         public void ClearTxBuffer(uint channelId)
         {
-            IntPtr pNotUsedIn = IntPtr.Zero;
-            IntPtr pNotUsedOut = IntPtr.Zero;
             uint notUsedVal = 0;
             JapiMarshal.PassThruIoctl(channelId, IoctlId.CLEAR_TX_BUFFER, out notUsedVal);
         }
@@ -309,8 +307,6 @@ namespace J2534_1Tool_0404
         // set buffers
         public void ClearRxBuffer(uint channelId)
         {
-            IntPtr pNotUsedIn = IntPtr.Zero;
-            IntPtr pNotUsedOut = IntPtr.Zero;
             uint notUsedVal = 0;
             JapiMarshal.PassThruIoctl(channelId, IoctlId.CLEAR_RX_BUFFER, out notUsedVal);
         }
@@ -472,10 +468,10 @@ namespace J2534_1Tool_0404
         }
         internal J2534Channel getChannel(string channelUID)
         {
-            int channelId = getChannelIdx(channelUID);
-            if (channelId < 0)
+            int idx = getChannelIdx(channelUID);
+            if (idx < 0)
                 return null;
-            return channels[channelId];
+            return channels[idx];
         }
         /// <summary>
         /// A call with an int argument binds here, and no sentinels are interpreted. For example,

@@ -12,7 +12,7 @@ namespace J2534_1Tool_0404
         {
 			uint protVal = (uint)prot;
 
-			// Pass-through protocols occupy 0x8000 to 0x8013. KW82_PS is tested on its own.
+			// The pin-selected (_PS) protocols occupy 0x8000 to 0x8013. KW82_PS is tested on its own.
 			if (((protVal >= 0x8000) && (protVal <= 0x8013)) || (prot == ProtocolId.KW82_PS))
 				return true;
 			else
