@@ -212,9 +212,9 @@ namespace ATPE83SS
 				this.j2534Device = new J2534Device(this.j2534dll);
 				this.j2534Device.PTOpen("");
 				string uid;
-				int num = this.j2534Device.reqChannelArrayIdx(ProtocolId.ISO15765, out uid, 0U);
-				this.j2534Device.PTConnect(num, ProtocolId.ISO15765, 0U, 500000U, uid);
-				this.channelId = this.j2534Device.channels[num].channelId;
+				int indice = this.j2534Device.reqChannelArrayIdx(ProtocolId.ISO15765, out uid, 0U);
+				this.j2534Device.PTConnect(indice, ProtocolId.ISO15765, 0U, 500000U, uid);
+				this.channelId = this.j2534Device.channels[indice].channelId;
 				uint filterId;
 				this.j2534Device.PTStartMsgFilter(this.channelId, FilterDef.FLOW_CONTROL_FILTER,
 					J2534Device.CreatePTMsgFromString(ProtocolId.ISO15765, ISO15765_FRAME_PAD, "FFFFFFFF"),
@@ -253,10 +253,10 @@ namespace ATPE83SS
 			try
 			{
 				this.serialPort1.Write(buffer, offset, 272);
-				int num = 0;
-				while (num < 272)
+				int lidos = 0;
+				while (lidos < 272)
 				{
-					num += this.serialPort1.Read(this.rdBuffer_int, num, 272 - num);
+					lidos += this.serialPort1.Read(this.rdBuffer_int, lidos, 272 - lidos);
 				}
 				this.received_serial = true;
 				this.ret_simple = true;
@@ -270,14 +270,14 @@ namespace ATPE83SS
 		{
 			Form1.iniciar(delegate
 			{
-				bool flag = this.ThreadTask_NETID();
-				string text = this.uid_placa.ToString("X8");
-				bool flag2 = false;
+				bool lista_ok = this.ThreadTask_NETID();
+				string uid = this.uid_placa.ToString("X8");
+				bool autorizado = false;
 				for (int i = 1; i < this.str_idnet.Length; i++)
 				{
-					flag2 |= (flag && this.str_idnet[i] == text);
+					autorizado |= (lista_ok && this.str_idnet[i] == uid);
 				}
-				this.lb_text("HW-UID " + text + (flag2 ? " autorizado" : " não autorizado"), 3);
+				this.lb_text("HW-UID " + uid + (autorizado ? " autorizado" : " não autorizado"), 3);
 			});
 		}
 
@@ -315,12 +315,12 @@ namespace ATPE83SS
 			try
 			{
 				this.j2534Device.JapiMarshal.PassThruReadVersion(this.j2534Device.deviceId, this.j2534Device.firmwareVersion, this.j2534Device.dllVersion, this.j2534Device.apiVersion);
-				int num = this.j2534Device.ReadSerial();
+				int serial = this.j2534Device.ReadSerial();
 				this.lb_text("Interface: " + this.j2534Device.name, 3);
 				this.lb_text("Firmware: " + this.j2534Device.firmwareVersion.ToString(), 3);
 				this.lb_text("DLL: " + this.j2534Device.dllVersion.ToString(), 3);
 				this.lb_text("API: " + this.j2534Device.apiVersion.ToString(), 3);
-				this.lb_text("Serial: " + ((num == -1) ? "não informado" : num.ToString()), 3);
+				this.lb_text("Serial: " + ((serial == -1) ? "não informado" : serial.ToString()), 3);
 				this.lb_text("Bateria: " + this.j2534Device.ReadVBatt().ToString() + " mV", 3);
 			}
 			catch (J2534Exception ex)
@@ -332,36 +332,36 @@ namespace ATPE83SS
 		// Sends one request to the ECU; returns its answer (after the CAN id) or null.
 		private byte[] ecu_pedido(byte[] pedido)
 		{
-			byte[] array = new byte[pedido.Length + 4];
-			array[2] = 0x07;
-			array[3] = 0xE0;
-			Array.Copy(pedido, 0, array, 4, pedido.Length);
+			byte[] mensagem = new byte[pedido.Length + 4];
+			mensagem[2] = 0x07;
+			mensagem[3] = 0xE0;
+			Array.Copy(pedido, 0, mensagem, 4, pedido.Length);
 			try
 			{
-				this.j2534Device.PTWriteMsgs(this.channelId, J2534Device.CreatePTMsgFromDataBytes(ProtocolId.ISO15765, ISO15765_FRAME_PAD, array), 1000U);
-				DateTime dateTime = DateTime.Now.AddMilliseconds(1000.0);
-				while (DateTime.Now < dateTime)
+				this.j2534Device.PTWriteMsgs(this.channelId, J2534Device.CreatePTMsgFromDataBytes(ProtocolId.ISO15765, ISO15765_FRAME_PAD, mensagem), 1000U);
+				DateTime limite = DateTime.Now.AddMilliseconds(1000.0);
+				while (DateTime.Now < limite)
 				{
-					uint num = 1U;
-					PassThruMsg[] array2 = this.j2534Device.PTReadMsgs(this.channelId, ref num, 100U);
-					if (num == 0U || (array2[0].rxStatus & RX_IGNORAR) != 0U || array2[0].dataSize < 5U)
+					uint quantidade = 1U;
+					PassThruMsg[] recebidas = this.j2534Device.PTReadMsgs(this.channelId, ref quantidade, 100U);
+					if (quantidade == 0U || (recebidas[0].rxStatus & RX_IGNORAR) != 0U || recebidas[0].dataSize < 5U)
 					{
 						continue;
 					}
-					PassThruMsg passThruMsg = array2[0];
-					if (passThruMsg.data[4] == 0x7F && passThruMsg.dataSize > 6U && passThruMsg.data[6] == 0x78)
+					PassThruMsg msg = recebidas[0];
+					if (msg.data[4] == 0x7F && msg.dataSize > 6U && msg.data[6] == 0x78)
 					{
-						dateTime = DateTime.Now.AddMilliseconds(1000.0);
+						limite = DateTime.Now.AddMilliseconds(1000.0);
 						continue;
 					}
-					if (passThruMsg.data[4] == 0x7F)
+					if (msg.data[4] == 0x7F)
 					{
-						this.lb_text("ECU recusou: NRC " + passThruMsg.data[6].ToString("X2"), 1);
+						this.lb_text("ECU recusou: NRC " + msg.data[6].ToString("X2"), 1);
 						return null;
 					}
-					byte[] array3 = new byte[passThruMsg.dataSize - 4U];
-					Array.Copy(passThruMsg.data, 4, array3, 0, array3.Length);
-					return array3;
+					byte[] resposta = new byte[msg.dataSize - 4U];
+					Array.Copy(msg.data, 4, resposta, 0, resposta.Length);
+					return resposta;
 				}
 				this.lb_text("ECU não responde", 1);
 			}
@@ -374,16 +374,16 @@ namespace ATPE83SS
 
 		private static byte[] cabecalho(byte servico, uint endereco, uint tamanho, uint extra)
 		{
-			byte[] array = new byte[8 + extra];
-			array[0] = servico;
-			array[1] = 0x24;
-			array[2] = (byte)(endereco >> 24);
-			array[3] = (byte)(endereco >> 16);
-			array[4] = (byte)(endereco >> 8);
-			array[5] = (byte)endereco;
-			array[6] = (byte)(tamanho >> 8);
-			array[7] = (byte)tamanho;
-			return array;
+			byte[] pedido = new byte[8 + extra];
+			pedido[0] = servico;
+			pedido[1] = 0x24;
+			pedido[2] = (byte)(endereco >> 24);
+			pedido[3] = (byte)(endereco >> 16);
+			pedido[4] = (byte)(endereco >> 8);
+			pedido[5] = (byte)endereco;
+			pedido[6] = (byte)(tamanho >> 8);
+			pedido[7] = (byte)tamanho;
+			return pedido;
 		}
 
 		private void read_msgs_Click(object sender, EventArgs e)
@@ -412,25 +412,25 @@ namespace ATPE83SS
 			{
 				return false;
 			}
-			byte[] array = new byte[tamanho];
-			for (uint num = 0U; num < tamanho; num += BLOCO)
+			byte[] imagem = new byte[tamanho];
+			for (uint pos = 0U; pos < tamanho; pos += BLOCO)
 			{
-				byte[] array2 = this.ecu_pedido(Form1.cabecalho(0x23, endereco + num, BLOCO, 0U));
-				if (array2 == null)
+				byte[] resposta = this.ecu_pedido(Form1.cabecalho(0x23, endereco + pos, BLOCO, 0U));
+				if (resposta == null)
 				{
 					return false;
 				}
-				if (array2[0] != 0x63 || array2.Length < 1 + BLOCO)
+				if (resposta[0] != 0x63 || resposta.Length < 1 + BLOCO)
 				{
 					this.lb_text("ECU: resposta inválida", 1);
 					return false;
 				}
-				Array.Copy(array2, 1, array, num, BLOCO);
-				this.lb_text("Lendo " + regiao + ": " + ((num + BLOCO) * 100U / tamanho).ToString() + "%", 1);
+				Array.Copy(resposta, 1, imagem, pos, BLOCO);
+				this.lb_text("Lendo " + regiao + ": " + ((pos + BLOCO) * 100U / tamanho).ToString() + "%", 1);
 			}
-			string text = Path.GetFullPath(this.ecu_nome + "_" + regiao + ".bin");
-			File.WriteAllBytes(text, array);
-			this.lb_text("Salvo: " + text, 3);
+			string caminho = Path.GetFullPath(this.ecu_nome + "_" + regiao + ".bin");
+			File.WriteAllBytes(caminho, imagem);
+			this.lb_text("Salvo: " + caminho, 3);
 			return true;
 		}
 
@@ -480,7 +480,7 @@ namespace ATPE83SS
 				return false;
 			}
 			long length = new FileInfo(this.arquivo).Length;
-			if (length != (long)((ulong)tamanho))
+			if (length != tamanho)
 			{
 				this.lb_text("Arquivo com tamanho errado: " + length.ToString() + " (esperado " + tamanho.ToString() + ")", 1);
 				return false;
@@ -509,21 +509,21 @@ namespace ATPE83SS
 
 		private bool gravar_memoria(uint endereco, byte[] dados)
 		{
-			for (uint num = 0U; num < (uint)dados.Length; num += BLOCO)
+			for (uint pos = 0U; pos < (uint)dados.Length; pos += BLOCO)
 			{
-				byte[] array = Form1.cabecalho(0x3D, endereco + num, BLOCO, BLOCO);
-				Array.Copy(dados, num, array, 8, BLOCO);
-				byte[] array2 = this.ecu_pedido(array);
-				if (array2 == null)
+				byte[] pedido = Form1.cabecalho(0x3D, endereco + pos, BLOCO, BLOCO);
+				Array.Copy(dados, pos, pedido, 8, BLOCO);
+				byte[] resposta = this.ecu_pedido(pedido);
+				if (resposta == null)
 				{
 					return false;
 				}
-				if (array2[0] != 0x7D)
+				if (resposta[0] != 0x7D)
 				{
 					this.lb_text("ECU: resposta inválida", 1);
 					return false;
 				}
-				this.lb_text("Gravando: " + ((num + BLOCO) * 100U / (uint)dados.Length).ToString() + "%", 1);
+				this.lb_text("Gravando: " + ((pos + BLOCO) * 100U / (uint)dados.Length).ToString() + "%", 1);
 			}
 			this.lb_text("OK", 1);
 			this.lb_text("Gravação OK", 3);
@@ -532,16 +532,16 @@ namespace ATPE83SS
 
 		private void cbx_language_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			string[] array = Form1.textos[Math.Max(0, this.cbx_language.SelectedIndex)];
-			this.btn_send.Text = array[0];
-			this.bt_dados.Text = array[1];
-			this.bt_leer_eep.Text = array[2];
-			this.bt_pg_eep.Text = array[3];
-			this.bt_pg_fs.Text = array[4];
-			this.button1.Text = array[5];
-			this.lb_file.Text = array[6];
-			this.lb_bemvindo.Text = array[7];
-			this.tabPage1.Text = array[8];
+			string[] texto = Form1.textos[Math.Max(0, this.cbx_language.SelectedIndex)];
+			this.btn_send.Text = texto[0];
+			this.bt_dados.Text = texto[1];
+			this.bt_leer_eep.Text = texto[2];
+			this.bt_pg_eep.Text = texto[3];
+			this.bt_pg_fs.Text = texto[4];
+			this.button1.Text = texto[5];
+			this.lb_file.Text = texto[6];
+			this.lb_bemvindo.Text = texto[7];
+			this.tabPage1.Text = texto[8];
 		}
 
 		private void Form1_FormClosing(object sender, FormClosingEventArgs e)
